@@ -644,30 +644,8 @@ namespace JaltaVia
         /// </summary>
         internal void ProcessNewStepResults(ref Hashtable newThreadSeqCallResults, bool usingConserveMemory, ref ReportFileStream tempFileStream, string[] reportSnippets, long offsetAdjustment)
         {
-            // This is a live view of the sorted list, so adding results later in this method
-            // changes it.
-            IList<IStepResult> stepResults = this.mStepResults.Values;
-
             // First, process any new step results for for StepResults inside this ChildStepResult object before dealing with any new step results added to
             // the CollectionStepResult-derived objects contained in mStepResults (i.e. calling ProcessNewStepResults recursively).  
-            for (int i = 0; i < stepResults.Count; i++)
-            {
-                IStepResult curStepResult = stepResults[i];
-                if (StepResultType.CollectionStepResult == curStepResult.StepResultType)
-                {
-                    // Call CollectionStepResult::ProcessNewStepResults to process any new step results for the child step results of
-                    // this CollectionStepResult object
-                    ((CollectionStepResult)mStepResults[curStepResult.StepResultId]).ProcessNewStepResults(ref newThreadSeqCallResults, usingConserveMemory, ref tempFileStream, reportSnippets, offsetAdjustment);
-
-                    if (((CollectionStepResult)mStepResults[curStepResult.StepResultId]).SeqCallMode == SequenceCallModeEnum.AsynchronousNewThreadSeqCall &&
-                       ((CollectionStepResult)mStepResults[curStepResult.StepResultId]).mThreadCompleteProvisionalResultProcessed == true &&
-                       ((CollectionStepResult)mStepResults[curStepResult.StepResultId]).mNewThreadSeqCallCompletedResult != null)
-                    {
-                        ((CollectionStepResult)mStepResults[curStepResult.StepResultId]).UpdateExisting(mStepResults[curStepResult.StepResultId], usingConserveMemory, ref tempFileStream);
-                    }
-                }
-            }
-
             // Process step results that were added to mUnprocessedStepResults since the last mid-sequence callback
             if (this.mUnprocessedStepResults.Count > 0)
             {
@@ -720,6 +698,29 @@ namespace JaltaVia
                 // Releases the capacity reserved above once the batch has been merged.
                 this.mStepResults.TrimExcess();
                 this.mUnprocessedStepResults.Clear();
+            }
+
+            // This is a live view of the sorted list, so it holds the results taken in above.
+            IList<IStepResult> stepResults = this.mStepResults.Values;
+
+            // Then go through every CollectionStepResult-derived object in mStepResults, the ones just taken in included, and call
+            // ProcessNewStepResults recursively for the new step results added to it.
+            for (int i = 0; i < stepResults.Count; i++)
+            {
+                IStepResult curStepResult = stepResults[i];
+                if (StepResultType.CollectionStepResult == curStepResult.StepResultType)
+                {
+                    // Call CollectionStepResult::ProcessNewStepResults to process any new step results for the child step results of
+                    // this CollectionStepResult object
+                    ((CollectionStepResult)mStepResults[curStepResult.StepResultId]).ProcessNewStepResults(ref newThreadSeqCallResults, usingConserveMemory, ref tempFileStream, reportSnippets, offsetAdjustment);
+
+                    if (((CollectionStepResult)mStepResults[curStepResult.StepResultId]).SeqCallMode == SequenceCallModeEnum.AsynchronousNewThreadSeqCall &&
+                       ((CollectionStepResult)mStepResults[curStepResult.StepResultId]).mThreadCompleteProvisionalResultProcessed == true &&
+                       ((CollectionStepResult)mStepResults[curStepResult.StepResultId]).mNewThreadSeqCallCompletedResult != null)
+                    {
+                        ((CollectionStepResult)mStepResults[curStepResult.StepResultId]).UpdateExisting(mStepResults[curStepResult.StepResultId], usingConserveMemory, ref tempFileStream);
+                    }
+                }
             }
         }
 
