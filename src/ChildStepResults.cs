@@ -391,10 +391,10 @@ namespace JaltaVia
                         addedClosingBlockLevel = true;
 
                     }
-                    // Closes every level from the last step's level down to one below the parent
-                    // step's level. Example: with the last level at 3 and the parent at 0, two
-                    // decrease snippets are written.
-                    for (long i = mClosingBlockLevelStart; i > stepResult.BlockLevel + 1; i--)
+                    // Closes every level from the last step's level down to level 0, where the step
+                    // loop started. Example: with the last level at 3, three decrease snippets are
+                    // written.
+                    for (long i = mClosingBlockLevelStart; i > 0; i--)
                     {
                         s.Append(reportSnippets[(int)ReportLocation.BlockLevelDecrease]);
                     }

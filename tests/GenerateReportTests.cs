@@ -1,3 +1,4 @@
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace JaltaVia.Tests
@@ -19,6 +20,27 @@ namespace JaltaVia.Tests
             string text = SaveReport(append: false);
 
             Assert.Contains("D:Done</table><bq>(Sub)<list 0><table>D1</step></table></list>(/Sub)</bq>", text);
+        }
+
+        [Theory]
+        [InlineData(0, 1)]
+        [InlineData(0, 2, 3)]
+        public void EveryBlockLevelOpenedIsClosed(params int[] levels)
+        {
+            NewUUT();
+            Main(provisional: true);
+            Generate();
+            for (int i = 0; i < levels.Length; i++)
+            {
+                Step(2 + i, "S" + i, MainId, levels[i]);
+                Generate();
+                string text = ReadShared(TempPath);
+                Assert.Equal(Regex.Matches(text, "<bq>").Count, Regex.Matches(text, "</bq>").Count);
+            }
+            Step(9, "Last", MainId);
+            Generate();
+
+            Assert.Matches("S" + (levels.Length - 1) + "</step></table>(</bq>)+<table>Last</step></table></list>", ReadShared(TempPath));
         }
     }
 }
