@@ -575,9 +575,9 @@ namespace JaltaVia
 
             StringBuilder snippetText = new StringBuilder(1024);
             string reportSnippet = reportSnippets[(int)ReportLocation.BeforeSequenceResultsStart];
-            // The start snippet is added only when it contains the NumSteps macro; a start snippet
-            // without the macro is left out.
-            if (!string.IsNullOrEmpty(reportSnippet) && reportSnippet.Contains(TSStrings.NumStepsMacro))
+            // The start snippet is added whenever it is set, with the NumSteps macro filled in
+            // where it holds one.
+            if (!string.IsNullOrEmpty(reportSnippet))
             {
                 reportSnippet = reportSnippet.Replace(TSStrings.NumStepsMacro, (numofResults - 1).ToString(System.Globalization.CultureInfo.InvariantCulture));
                 snippetText.Append(reportSnippet);
