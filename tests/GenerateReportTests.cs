@@ -8,6 +8,40 @@ namespace JaltaVia.Tests
     public class GenerateReportTests : ReportTestBase
     {
         [Fact]
+        public void WritesStepsBetweenTheSnippetsAndReturnsTheSameText()
+        {
+            NewUUT();
+            Main(provisional: true);
+            Generate();
+            Step(2, "A", MainId);
+            Step(3, "B", MainId);
+            Main(provisional: false);
+            Generate();
+
+            string text = ReadShared(TempPath);
+            Assert.Equal("<html>\r\n[header]\r\n<bq>(Main)<list 1><table>A</step><step 1>B</step></table></list>(/Main)</bq>[footer]\r\n</html>\r\n", text);
+            Assert.Equal(text, E.MainSection.GetAllText());
+        }
+
+        [Fact]
+        public void FinalResultReplacesItsProvisionalTextInPlace()
+        {
+            NewUUT();
+            Main(provisional: true);
+            Generate();
+            Step(2, "A", MainId);
+            Call(3, "D", MainId, provisional: true, "Running");
+            Step(4, "D1", 3);
+            Generate();
+            string provisional = ReadShared(TempPath);
+            Call(3, "D", MainId, provisional: false, "Passed after retry");
+            Generate();
+
+            // The call's sequence header is written again too, with its step count.
+            Assert.Equal(provisional.Replace("D:Running", "D:Passed after retry").Replace("(Sub)<list -1>", "(Sub)<list 0>"), ReadShared(TempPath));
+        }
+
+        [Fact]
         public void SequenceCallStartedAndEndedInOneBatchHoldsItsSteps()
         {
             NewUUT();
@@ -22,6 +56,22 @@ namespace JaltaVia.Tests
             string text = SaveReport(append: false);
 
             Assert.Contains("D:Done</table><bq>(Sub)<list 0><table>D1</step></table></list>(/Sub)</bq>", text);
+        }
+
+        [Fact]
+        public void PostActionResultsAreWrittenUnderTheirStep()
+        {
+            NewUUT();
+            Main(provisional: true);
+            Generate();
+            PostActionStep(2, provisional: true);
+            Generate();
+            Step(3, "Q", 2, callbackName: "PostAction");
+            Generate();
+            PostActionStep(2, provisional: false);
+            Generate();
+
+            Assert.Contains("<table>P</table><bq>(Post)<list 0><table>Q</step></table></list>(/Post)</bq></step></list>", ReadShared(TempPath));
         }
 
         [Theory]
@@ -43,6 +93,27 @@ namespace JaltaVia.Tests
             Generate();
 
             Assert.Matches("S" + (levels.Length - 1) + "</step></table>(</bq>)+<table>Last</step></table></list>", ReadShared(TempPath));
+        }
+
+        [Fact]
+        public void ConserveMemoryStillWritesEveryResult()
+        {
+            NewUUT(conserveMemory: true);
+            Main(provisional: true);
+            Generate();
+            Step(2, "A", MainId);
+            Call(3, "D", MainId, provisional: true);
+            Generate();
+            Step(4, "D1", 3);
+            Generate();
+            Step(5, "D2", 3);
+            Call(3, "D", MainId, provisional: false);
+            Generate();
+            Step(6, "B", MainId);
+            Main(provisional: false);
+            Generate();
+
+            Assert.Matches(@"<table>A</step><step 1>D:Done</table><bq>\(Sub\)<list \d+><table>D1</step><step 1>D2</step></table></list>\(/Sub\)</bq></step><table>B</step></table></list>", ReadShared(TempPath));
         }
 
         /// <summary>

@@ -62,6 +62,17 @@ namespace JaltaVia.Tests
             return result;
         }
 
+        /// <summary>
+        /// A step P with a post action, whose results go in its subsection 0.
+        /// </summary>
+        protected void PostActionStep(int id, bool provisional)
+        {
+            Step step = Engine.NewStep("P");
+            PropertyObject result = Engine.NewResult(step, id, provisional);
+            result.SetPropertyObject("TS.PostAction", 0, new PropertyObject());
+            E.Add(step, result, MainId, Engine.NewSection("P", "", "", ("(Post)", "(/Post)")));
+        }
+
         protected float Generate()
         {
             float count = E.ProcessResults();
