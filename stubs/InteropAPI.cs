@@ -43,7 +43,7 @@ namespace NationalInstruments.TestStand.Interop.API
 
         public int[] GetDimensionsSizes()
         {
-            return (int[])mSizes.Clone();
+            return mSizes;
         }
     }
 

@@ -42,13 +42,12 @@ namespace JaltaVia.Tests
                 Engine.NewSection("", "", "", ("(Main)", "(/Main)")));
         }
 
-        protected PropertyObject Step(int id, string name, int parentId, int blockLevel = 0, string callbackName = "SequenceCall")
+        protected void Step(int id, string name, int parentId, int blockLevel = 0, string callbackName = "SequenceCall")
         {
             Step step = Engine.NewStep(name);
             PropertyObject result = Engine.NewResult(step, id);
             result.SetValNumber("TS.Blocklevel", 0, blockLevel);
             E.Add(step, result, parentId, Engine.NewSection("", name, ""), callbackName);
-            return result;
         }
 
         /// <summary>
