@@ -224,11 +224,13 @@ namespace JaltaVia
                         //Wait Step for asynchronous seq call with new thread
                         double threadID = resultObj.GetValNumber("AsyncId", 0);
                         // A wait step for a new-thread call is flagged when that thread has saved
-                        // report text or child call results waiting to be written.
+                        // report text, or child call results waiting to be written, still held or
+                        // already moved aside for the new thread.
                         if (mCollectionStepNewThreadSeqCallResults.ContainsKey((int)threadID))
                         {
                             CollectionStepResult collectionStep = (CollectionStepResult)mCollectionStepNewThreadSeqCallResults[(int)threadID];
-                            if (!String.IsNullOrEmpty(collectionStep.SavedReportSnippetForNewThreadResults) || collectionStep.mChildSequenceCallStepResults.Count > 0)
+                            if (!String.IsNullOrEmpty(collectionStep.SavedReportSnippetForNewThreadResults) || collectionStep.mChildSequenceCallStepResults.Count > 0
+                                || collectionStep.ChildNewThreadSequenceCallStepResults.Count > 0)
                                 childResultsMask[i] |= (int)ReportSectionReportOptions.ReportOptionSubsequenceHasNewResults;
                         }
                     }

@@ -146,7 +146,16 @@ namespace JaltaVia.Tests
             Generate();
             E.Context.Thread.Id = ThreadId;
             Step wait = Engine.NewStep("W", "NI_Wait");
-            E.Add(wait, InThread2(Engine.AddSequenceCall(Engine.NewResult(wait, 5), "Sub")), MainId, Engine.NewSection("W", "", "", ("(Sub)", "(/Sub)")));
+            ReportSection waitSection = Engine.NewSection("W", "", "");
+            E.Add(wait, InThread2(Engine.AddSequenceCall(Engine.NewResult(wait, 5), "Sub")), MainId, waitSection);
+            int[] mask = new int[0];
+            E.Generator.GetChildResultsMask(E.PendingResults(), ref mask, ref E.ErrorMessage, ref E.ErrorCode, ref E.ErrorOccurred);
+            Assert.Equal((int)ReportSectionReportOptions.ReportOptionSubsequenceHasNewResults, mask[0]);
+            // The engine gives W a subsection for its sequence's results only when the mask flags it.
+            if (mask[0] != 0)
+            {
+                waitSection.ReportSubsections.Insert(-1, "(Sub)", "", "(/Sub)");
+            }
             Generate();
 
             Assert.Contains("W</table><bq>(Sub)<list><table>T1</step><step 1>T2</step></table></list>(/Sub)</bq>", ReadShared(TempPath));
