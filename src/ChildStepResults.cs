@@ -876,12 +876,13 @@ namespace JaltaVia
                         }
                     }
 
-                    // Each step uses three sections (before-step, content, after-step) that follow
-                    // the header at index 0. Example: position 2 clears indices 9 down to 7. These
-                    // sections are emptied in place rather than removed, so the indices of the
-                    // remaining steps do not shift.
-                    int firstRSIndex = (idsToRemove[i] + 1) * 3;
-                    int lastRSIndex = idsToRemove[i] * 3 + 1;
+                    // Each step uses three sections (before-step, its own section at
+                    // ParentReportSectionIndex, after-step). Example: a step whose section is at
+                    // index 8 clears indices 9 down to 7. These sections are emptied in place rather
+                    // than removed, so the section indices of the remaining steps do not shift, while
+                    // their positions in mStepResults do once earlier steps are removed.
+                    int firstRSIndex = this.mStepResults.Values[idsToRemove[i]].ParentReportSectionIndex + 1;
+                    int lastRSIndex = firstRSIndex - 2;
 
                     // We need to clear the report sections from the subsection 1 of all the subsections of the loop 
                     ReportSections subReportSections = stepResult.StepReportSection.ReportSubsections[reportSubSectionIndex].ReportSubsections;
@@ -892,6 +893,7 @@ namespace JaltaVia
                         subReportSections[i2].Footer = string.Empty;
                         subReportSections[i2].ReportSubsections.Clear();
                     }
+                    this.mStepResults.RemoveAt(idsToRemove[i]);
                 }
             }
 

@@ -751,8 +751,9 @@ namespace JaltaVia
                         foreach (CollectionStepResult collectionStepResultLoop in mCollectionStepResults.Values)
                         {
                             // Provisional results are kept because their report text may be
-                            // written later under the same result id.
-                            if (!collectionStepResultLoop.IsProvisionalResult)
+                            // written later under the same result id, and so is the main sequence
+                            // result, whose steps keep arriving until its next result is merged.
+                            if (!collectionStepResultLoop.IsProvisionalResult && collectionStepResultLoop != mMainSequenceCallStepResult)
                             {
                                 // Do not remove provisional results because report generation for those might happen later with the same result ID
                                 savedKeys.Add(collectionStepResultLoop.StepResultId);

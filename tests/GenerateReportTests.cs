@@ -117,15 +117,17 @@ namespace JaltaVia.Tests
         }
 
         /// <summary>
-        /// Call X runs Sub in thread 2 (AsyncMode, AsyncId 2); T1 and T2 are reported from that
-        /// thread, then X's final result, the thread-complete result and the Wait step W.
+        /// Call X runs Sub in thread 2 (AsyncMode, AsyncId 2); T1 and the call T2 are reported from
+        /// that thread, T2 still running at the next update, then X's final result, the
+        /// thread-complete result and the Wait step W.
         /// </summary>
         [Theory]
-        [InlineData(false)]
-        [InlineData(true)]
-        public void NewThreadResultsAppearUnderTheWaitStep(bool conserveMemory)
+        [InlineData(false, "<list>")]
+        [InlineData(true, "<list>")]
+        [InlineData(true, "<list <NumSteps>>")]
+        public void NewThreadResultsAppearUnderTheWaitStep(bool conserveMemory, string sequenceResultsStart)
         {
-            E.Generator.SetReportSnippet(ReportLocation.BeforeSequenceResultsStart, "<list>");
+            E.Generator.SetReportSnippet(ReportLocation.BeforeSequenceResultsStart, sequenceResultsStart);
             NewUUT(conserveMemory);
             Main(provisional: true);
             Generate();
@@ -133,7 +135,9 @@ namespace JaltaVia.Tests
             Generate();
             E.Context.Thread.Id = 2;
             Step(3, "T1", 2);
-            Step(4, "T2", 2);
+            Call(4, "T2", 2, provisional: true);
+            Generate();
+            Call(4, "T2", 2, provisional: false);
             Generate();
             E.Context.Thread.Id = ThreadId;
             InThread2(Call(2, "X", MainId, provisional: false));
@@ -158,7 +162,9 @@ namespace JaltaVia.Tests
             }
             Generate();
 
-            Assert.Contains("W</table><bq>(Sub)<list><table>T1</step><step 1>T2</step></table></list>(/Sub)</bq>", ReadShared(TempPath));
+            // T1, taken from memory while T2 still ran, is counted once in the step count.
+            Assert.Contains("W</table><bq>(Sub)" + sequenceResultsStart.Replace("<NumSteps>", "1") + "<table>T1</step><step 1>T2:Done</table><bq>(Sub)(/Sub)</bq></step>",
+                ReadShared(TempPath));
         }
 
         private static PropertyObject InThread2(PropertyObject result)
