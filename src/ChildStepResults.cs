@@ -431,12 +431,11 @@ namespace JaltaVia
                     {
                         StringBuilder sb = new StringBuilder(2048);
 
-                        // The footer is the last subsection, so this holds the index of that
-                        // subsection and not a count.
-                        int subsectionCount = stepResult.StepReportSection.ReportSubsections[reportSubSectionIndex].ReportSubsections.Count - 1;
+                        // The footer is the last subsection.
+                        int footerSubsectionIndex = stepResult.StepReportSection.ReportSubsections[reportSubSectionIndex].ReportSubsections.Count - 1;
 
                         sb.Append(reportSnippets[(int)ReportLocation.AfterSequenceResultsEnd]);
-                        sb.Append(stepResult.StepReportSection.ReportSubsections[reportSubSectionIndex].ReportSubsections[subsectionCount].Body);
+                        sb.Append(stepResult.StepReportSection.ReportSubsections[reportSubSectionIndex].ReportSubsections[footerSubsectionIndex].Body);
                         sb.Append(reportSnippets[(int)ReportLocation.BlockLevelDecrease]);
 
 
@@ -450,12 +449,12 @@ namespace JaltaVia
                         if (reportSnippets[(int)ReportLocation.AfterSequenceResultsEnd] != null)
                         {
                             if (this.StepResults.Count > 0)
-                                stepResult.StepReportSection.ReportSubsections[reportSubSectionIndex].ReportSubsections[subsectionCount].Header = reportSnippets[(int)ReportLocation.AfterSequenceResultsEnd].ToString();
+                                stepResult.StepReportSection.ReportSubsections[reportSubSectionIndex].ReportSubsections[footerSubsectionIndex].Header = reportSnippets[(int)ReportLocation.AfterSequenceResultsEnd].ToString();
                         }
 
                         if (reportSnippets[(int)ReportLocation.BlockLevelDecrease] != null)
                         {
-                            stepResult.StepReportSection.ReportSubsections[reportSubSectionIndex].ReportSubsections[subsectionCount].Footer = reportSnippets[(int)ReportLocation.BlockLevelDecrease].ToString();
+                            stepResult.StepReportSection.ReportSubsections[reportSubSectionIndex].ReportSubsections[footerSubsectionIndex].Footer = reportSnippets[(int)ReportLocation.BlockLevelDecrease].ToString();
                         }
                     }
                     // always please note this
@@ -753,8 +752,7 @@ namespace JaltaVia
                 }
             }
 
-            // Holds positions in the sorted order, not step result ids.
-            List<int> idsToRemove = new List<int>(this.mStepResults.Count);
+            List<int> indicesToRemove = new List<int>(this.mStepResults.Count);
 
             bool isEntireSequenceProcessed = false;
             int curIndex = 0;
@@ -768,7 +766,7 @@ namespace JaltaVia
                 {
                     if (curStepResult.HasBeenProcessed == true && (curStepResult.IsProvisionalResult == false))
                     {
-                        idsToRemove.Add(curIndex);
+                        indicesToRemove.Add(curIndex);
                     }
                 }
                 else
@@ -778,16 +776,16 @@ namespace JaltaVia
                     // when all of its own children are gone.
                     if (curColStepResult.RemoveProcessedStepResults(reportSnippets, false, false))
                     {
-                        idsToRemove.Add(curIndex);
+                        indicesToRemove.Add(curIndex);
                     }
                 }
                 curIndex++;
             }
 
             bool addResultToNewThreadResults = stepResult.ShouldSaveResultsForNewThreadCall();
-            // If the mStepResults.Count == idsToRemove.Count, then the current CollectionStepResult object
+            // If the mStepResults.Count == indicesToRemove.Count, then the current CollectionStepResult object
             // can be removed from the parent.
-            if (idsToRemove.Count == this.mStepResults.Count)
+            if (indicesToRemove.Count == this.mStepResults.Count)
             {
                 // A provisional parent is never reported as finished, even when every child has
                 // been removed.
@@ -845,33 +843,33 @@ namespace JaltaVia
             }
             else
             {
-                this.mNumStepResultsPersistedButNotRemoved = this.mStepResults.Count - idsToRemove.Count;
+                this.mNumStepResultsPersistedButNotRemoved = this.mStepResults.Count - indicesToRemove.Count;
 
                 if (addResultToNewThreadResults)
                 {
-                    stepResult.ChildNewThreadSequenceCallStepResults.Capacity = stepResult.ChildNewThreadSequenceCallStepResults.Count + idsToRemove.Count;
+                    stepResult.ChildNewThreadSequenceCallStepResults.Capacity = stepResult.ChildNewThreadSequenceCallStepResults.Count + indicesToRemove.Count;
                 }
 
                 // Iterate backwards through list of indices to remove so that we are erasing the later indexed step results first 
                 //(so that the stored indices remain valid)
-                for (int i = idsToRemove.Count - 1; i >= 0; i--)
+                for (int i = indicesToRemove.Count - 1; i >= 0; i--)
                 {
                     if (addResultToNewThreadResults)
                     {
-                        if (this.mStepResults.Values[idsToRemove[i]].StepResultType == StepResultType.StepResult)
+                        if (this.mStepResults.Values[indicesToRemove[i]].StepResultType == StepResultType.StepResult)
                         {
-                            if (!((StepResult)mStepResults.Values[idsToRemove[i]]).mAddedToNewThreadResultList)
+                            if (!((StepResult)mStepResults.Values[indicesToRemove[i]]).mAddedToNewThreadResultList)
                             {
-                                stepResult.ChildNewThreadSequenceCallStepResults.Add(new StepResult((StepResult)mStepResults.Values[idsToRemove[i]]));
-                                ((StepResult)mStepResults.Values[idsToRemove[i]]).mAddedToNewThreadResultList = true;
+                                stepResult.ChildNewThreadSequenceCallStepResults.Add(new StepResult((StepResult)mStepResults.Values[indicesToRemove[i]]));
+                                ((StepResult)mStepResults.Values[indicesToRemove[i]]).mAddedToNewThreadResultList = true;
                             }
                         }
                         else
                         {
-                            if (!((CollectionStepResult)mStepResults.Values[idsToRemove[i]]).mAddedToNewThreadResultList)
+                            if (!((CollectionStepResult)mStepResults.Values[indicesToRemove[i]]).mAddedToNewThreadResultList)
                             {
-                                stepResult.ChildNewThreadSequenceCallStepResults.Add(new CollectionStepResult((CollectionStepResult)mStepResults.Values[idsToRemove[i]]));
-                                ((CollectionStepResult)mStepResults.Values[idsToRemove[i]]).mAddedToNewThreadResultList = true;
+                                stepResult.ChildNewThreadSequenceCallStepResults.Add(new CollectionStepResult((CollectionStepResult)mStepResults.Values[indicesToRemove[i]]));
+                                ((CollectionStepResult)mStepResults.Values[indicesToRemove[i]]).mAddedToNewThreadResultList = true;
                             }
                         }
                     }
@@ -881,7 +879,7 @@ namespace JaltaVia
                     // index 8 clears indices 9 down to 7. These sections are emptied in place rather
                     // than removed, so the section indices of the remaining steps do not shift, while
                     // their positions in mStepResults do once earlier steps are removed.
-                    int firstRSIndex = this.mStepResults.Values[idsToRemove[i]].ParentReportSectionIndex + 1;
+                    int firstRSIndex = this.mStepResults.Values[indicesToRemove[i]].ParentReportSectionIndex + 1;
                     int lastRSIndex = firstRSIndex - 2;
 
                     // We need to clear the report sections from the subsection 1 of all the subsections of the loop 
@@ -893,7 +891,7 @@ namespace JaltaVia
                         subReportSections[i2].Footer = string.Empty;
                         subReportSections[i2].ReportSubsections.Clear();
                     }
-                    this.mStepResults.RemoveAt(idsToRemove[i]);
+                    this.mStepResults.RemoveAt(indicesToRemove[i]);
                 }
             }
 

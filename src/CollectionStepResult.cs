@@ -225,7 +225,7 @@ namespace JaltaVia
         /// Commits a completed new-thread result that was set aside, marking the thread as
         /// finished, for threads still running when processing ends.
         /// </summary>
-        internal void ForceClearNewThreadSeqCallResuts(ref ReportFileStream tempFileStream, bool usingConserveMemory)
+        internal void ForceClearNewThreadSeqCallResults(ref ReportFileStream tempFileStream, bool usingConserveMemory)
         {
             if (mNewThreadSeqCallCompletedResult != null)
             {

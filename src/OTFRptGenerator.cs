@@ -328,13 +328,13 @@ namespace JaltaVia
                                 // written into the report; the same normalization is applied
                                 // wherever snippets are placed in the file.
                                 String reportEndSnippet = Regex.Replace(mReportSnippets[(int)ReportLocation.ReportEnd], @"(?<!\r)\n", "\r\n");
-                                byte[] encoding = mTempFileStream.StringEncoding.GetBytes(reportEndSnippet);
+                                byte[] snippetBytes = mTempFileStream.StringEncoding.GetBytes(reportEndSnippet);
 
                                 // Seek to the location of begining of ReportEnd snippet in the file
-                                fileStream.Seek(-encoding.Length, SeekOrigin.End);
+                                fileStream.Seek(-snippetBytes.Length, SeekOrigin.End);
 
-                                byte[] buffer = new byte[encoding.Length]; // matching length                         
-                                fileStream.Read(buffer, 0, encoding.Length);
+                                byte[] buffer = new byte[snippetBytes.Length]; // matching length                         
+                                fileStream.Read(buffer, 0, snippetBytes.Length);
                                 // The file tail must equal the ReportEnd snippet, compared
                                 // case-insensitively, before it may be overwritten; on a mismatch
                                 // the position moves to the end and the append stops with an
@@ -347,7 +347,7 @@ namespace JaltaVia
                                 }
                                 else
                                 {
-                                    fileStream.Seek(-encoding.Length, SeekOrigin.End);
+                                    fileStream.Seek(-snippetBytes.Length, SeekOrigin.End);
                                 }
                             }
 
@@ -355,12 +355,12 @@ namespace JaltaVia
                             if (!String.IsNullOrEmpty(mReportSnippets[(int)ReportLocation.ReportStart]))
                             {
                                 String reportStartSnippet = Regex.Replace(mReportSnippets[(int)ReportLocation.ReportStart], @"(?<!\r)\n", "\r\n");
-                                byte[] encoding = mTempFileStream.StringEncoding.GetBytes(reportStartSnippet);
+                                byte[] snippetBytes = mTempFileStream.StringEncoding.GetBytes(reportStartSnippet);
                                 // The temp file starts with the ReportStart snippet, so reading
                                 // begins just after it and the appended part does not repeat the
                                 // start snippet. For example, a 12-byte start snippet makes the
                                 // copy begin at byte 12.
-                                mTempFileStream.Seek(encoding.Length, SeekOrigin.Begin);
+                                mTempFileStream.Seek(snippetBytes.Length, SeekOrigin.Begin);
                             }
                         }
                         else
@@ -775,7 +775,7 @@ namespace JaltaVia
 
                         foreach (CollectionStepResult newThreadSeqCallResult in mCollectionStepNewThreadSeqCallResults.Values)
                         {
-                            newThreadSeqCallResult.ForceClearNewThreadSeqCallResuts(ref mTempFileStream, mConserveMemory);
+                            newThreadSeqCallResult.ForceClearNewThreadSeqCallResults(ref mTempFileStream, mConserveMemory);
                         }
                         mCollectionStepNewThreadSeqCallResults.Clear();
                         mCollectionStepResults.Clear();
