@@ -202,9 +202,9 @@ namespace JaltaVia
                             if (stepResult.StepReportSection.ReportSubsections.Count > 0)
                             {
                                 StringBuilder sb = new StringBuilder(2048);
-                                sb.Append(sequenceResultStartText.ToString());
+                                sb.Append(sequenceResultStartText);
                                 sb.Append(stepResult.StepReportSection.ReportSubsections[reportSubSectionIndex].ReportSubsections[0].Body);
-                                sb.Append((sequenceResultEndText));
+                                sb.Append(sequenceResultEndText);
                                 long originalLength = this.mChildHeaderEndOffset - this.mChildHeaderStartOffset;
                                 // The file holds CRLF line ends, so bare LF characters are
                                 // converted before replacing; a length change is carried into the
@@ -449,12 +449,12 @@ namespace JaltaVia
                         if (reportSnippets[(int)ReportLocation.AfterSequenceResultsEnd] != null)
                         {
                             if (this.StepResults.Count > 0)
-                                stepResult.StepReportSection.ReportSubsections[reportSubSectionIndex].ReportSubsections[footerSubsectionIndex].Header = reportSnippets[(int)ReportLocation.AfterSequenceResultsEnd].ToString();
+                                stepResult.StepReportSection.ReportSubsections[reportSubSectionIndex].ReportSubsections[footerSubsectionIndex].Header = reportSnippets[(int)ReportLocation.AfterSequenceResultsEnd];
                         }
 
                         if (reportSnippets[(int)ReportLocation.BlockLevelDecrease] != null)
                         {
-                            stepResult.StepReportSection.ReportSubsections[reportSubSectionIndex].ReportSubsections[footerSubsectionIndex].Footer = reportSnippets[(int)ReportLocation.BlockLevelDecrease].ToString();
+                            stepResult.StepReportSection.ReportSubsections[reportSubSectionIndex].ReportSubsections[footerSubsectionIndex].Footer = reportSnippets[(int)ReportLocation.BlockLevelDecrease];
                         }
                     }
                     // always please note this
@@ -678,14 +678,7 @@ namespace JaltaVia
                     else
                     {
                         // Since thread complete provisional results can take quite a while to get, add the result to teh mStepResults dictionary asap.  
-                        if (unprocessedResult.IsThreadCompleteProvisionalResult)
-                        {
-                            mStepResults.Add(unprocessedResult.StepResultId, unprocessedResult);
-                        }
-                        else
-                        {
-                            this.mStepResults.Add(unprocessedResult.StepResultId, unprocessedResult);
-                        }
+                        this.mStepResults.Add(unprocessedResult.StepResultId, unprocessedResult);
 
                         //After adding the unprocessed step result to mStepResults,do any necessary to create the places in the report for new step results
                         if (unprocessedResult.StepResultType == StepResultType.CollectionStepResult)

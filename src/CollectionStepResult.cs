@@ -523,7 +523,7 @@ namespace JaltaVia
             if (!HasBeenProcessed)
             {
                 mFooterStartFileOffset = fileOffset;
-                fileOffset += tempFileStream.Insert(fileOffset, Regex.Replace(StepReportSection.Footer.ToString(), @"(?<!\r)\n", "\r\n"));
+                fileOffset += tempFileStream.Insert(fileOffset, Regex.Replace(StepReportSection.Footer, @"(?<!\r)\n", "\r\n"));
                 mFooterEndFileOffset = fileOffset;
                 mStepResultEndFileOffset = fileOffset;
                 offsetAdjustment = offsetAdjustment + mFooterEndFileOffset - mFooterStartFileOffset;
@@ -540,7 +540,7 @@ namespace JaltaVia
                 if (ReplaceExistingResult)
                 {
                     var oldStepResultLength = (mFooterEndFileOffset - mFooterStartFileOffset);
-                    var newStepResultLength = tempFileStream.Replace(mFooterStartFileOffset, oldStepResultLength, Regex.Replace(StepReportSection.Footer.ToString(), @"(?<!\r)\n", "\r\n"));
+                    var newStepResultLength = tempFileStream.Replace(mFooterStartFileOffset, oldStepResultLength, Regex.Replace(StepReportSection.Footer, @"(?<!\r)\n", "\r\n"));
                     offsetAdjustment = offsetAdjustment + newStepResultLength - oldStepResultLength;
                     mFooterEndFileOffset = mFooterStartFileOffset + newStepResultLength;
                     mStepResultEndFileOffset = mFooterEndFileOffset;

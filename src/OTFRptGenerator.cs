@@ -460,7 +460,6 @@ namespace JaltaVia
 
                 PropertyObjectType steps_type = steps.Type;
                 if (steps_type.ValueType != PropertyValueTypes.PropValType_Container ||
-                    steps_type.ValueType != PropertyValueTypes.PropValType_Container ||
                     steps_type.ElementType.ValueType != PropertyValueTypes.PropValType_Reference)
                 {
                     throw new ArgumentException("Invalid Parameter passed", "steps");
@@ -468,7 +467,6 @@ namespace JaltaVia
 
                 PropertyObjectType calleeNames_type = callbackNames.Type;
                 if (calleeNames_type.ValueType != PropertyValueTypes.PropValType_Container ||
-                    calleeNames_type.ValueType != PropertyValueTypes.PropValType_Container ||
                     calleeNames_type.ElementType.ValueType != PropertyValueTypes.PropValType_String)
                 {
                     throw new ArgumentException("Invalid Parameter passed", "callbackNames");
@@ -476,7 +474,6 @@ namespace JaltaVia
 
                 PropertyObjectType results_type = results.Type;
                 if (results_type.ValueType != PropertyValueTypes.PropValType_Container ||
-                    results_type.ValueType != PropertyValueTypes.PropValType_Container ||
                     results_type.ElementType.ValueType != PropertyValueTypes.PropValType_Reference)
                 {
                     throw new ArgumentException("Invalid Parameter passed", "results");
@@ -484,7 +481,6 @@ namespace JaltaVia
 
                 PropertyObjectType parentStepIds_type = parentStepIds.Type;
                 if (parentStepIds_type.ValueType != PropertyValueTypes.PropValType_Container ||
-                    parentStepIds_type.ValueType != PropertyValueTypes.PropValType_Container ||
                     parentStepIds_type.ElementType.ValueType != PropertyValueTypes.PropValType_Number)
                 {
                     throw new ArgumentException("Invalid Parameter passed", "parentStepIds");
@@ -527,8 +523,7 @@ namespace JaltaVia
                     {
                         // For new thread selection override the parent stepId with actual id of seq call step that invoked the new thread execution
                         // This is required since thread complete callback parentStepId is 0
-                        int asyncThreadId = sequenceContextThreadId;
-                        CollectionStepResult parentStep = (CollectionStepResult)mCollectionStepNewThreadSeqCallResults[asyncThreadId];
+                        CollectionStepResult parentStep = (CollectionStepResult)mCollectionStepNewThreadSeqCallResults[sequenceContextThreadId];
                         parentStepIdPassed = parentStep.ParentStepResultId;
                     }
 
